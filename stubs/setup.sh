@@ -1,6 +1,6 @@
 #!/usr/bin/env bash
 # Builds the stand-ins into stubs/bin and points this machine at them: the installer stand-in,
-# signed and unsigned, wintrust.dll, a TLS certificate for the distribution host that Mono
+# unsigned and signed by two signers, wintrust.dll, a TLS certificate for the distribution host that Mono
 # trusts, and that host mapped to 127.0.0.1. The tests start the distribution server stand-in.
 set -euo pipefail
 cd "$(dirname "$0")"
