@@ -99,7 +99,6 @@ namespace EpicPenWebInstaller
         public static BuildInfo GetBuildInfo()
         {
             Assembly asm = Assembly.GetExecutingAssembly();
-            var embeddedResources = asm.GetManifestResourceNames();
             string buildInfoPath = "EpicPenWebInstaller.buildInfo.generated.json";
             var uuid = Utils.ReadUUID();
 
@@ -374,7 +373,6 @@ namespace EpicPenWebInstaller
 
             // This setting is process-wide and allows only TLS 1.2.
             ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
-            string tempPath = Path.GetTempPath();
             using (var httpClient = new HttpClient())
             {
                  // Asks caches to revalidate rather than serve a stored response.
@@ -408,7 +406,6 @@ namespace EpicPenWebInstaller
                     using (var file = File.Create(filePath))
                     using (var stream = await response.Content.ReadAsStreamAsync())
                     {
-                        Stopwatch stopWatch = Stopwatch.StartNew();
                         // ContentLength.Value throws when the server sends no Content-Length.
                         fileSize = response.Content.Headers.ContentLength.Value;
                         // Reports 0.2 plus 0.8 times the fraction received, so 40 MB of 80 MB
@@ -424,7 +421,6 @@ namespace EpicPenWebInstaller
                                 throw new Exception("File hashes did not match");
                             }
                         }
-                        stopWatch.Stop();
                         progress(1.0);
                     }
                     // Runs after the using block closes the file, so the file is complete when the
