@@ -42,12 +42,12 @@ namespace EpicPenWebInstaller
 
             SHA512 sha512 = SHA512.Create();
 
-            int i;
-            while ((i = await source.ReadAsync(buffer, 0, buffer.Length, cancellationToken)) > 0)
+            int bytesRead;
+            while ((bytesRead = await source.ReadAsync(buffer, 0, buffer.Length, cancellationToken)) > 0)
             {
                 // The write is started but not awaited yet so hashing can overlap it. buffer must
                 // stay untouched until the await below.
-                var task = destination.WriteAsync(buffer, 0, i, cancellationToken);
+                var task = destination.WriteAsync(buffer, 0, bytesRead, cancellationToken);
                 // Hashing lags one chunk behind so the last chunk can go to TransformFinalBlock.
                 // On the first pass nothing is held yet.
                 if (calculateHash && previousRead > 0)
@@ -55,14 +55,14 @@ namespace EpicPenWebInstaller
                     sha512.TransformBlock(previousBuffer, 0, previousRead, previousBuffer, 0);
                 }
                 cancellationToken.ThrowIfCancellationRequested();
-                totalRead += i;
+                totalRead += bytesRead;
                 progress.Report(totalRead);
                 if (calculateHash)
                 {
                     // Copied before the next ReadAsync refills buffer. Only the first previousRead
                     // bytes are hashed.
                     buffer.CopyTo(previousBuffer, 0);
-                    previousRead = i;
+                    previousRead = bytesRead;
                 }
                 // Must complete before the loop reads into buffer again.
                 await task;
@@ -234,7 +234,7 @@ namespace EpicPenWebInstaller
         private static bool IsSignedByQuaneVio(String filePath)
         {
             // pFile takes a pointer, so the file info is marshalled into unmanaged memory.
-            IntPtr trustDataMemory = Marshal.AllocHGlobal(Marshal.SizeOf<WINTRUST_FILE_INFO>());
+            IntPtr fileInfoMemory = Marshal.AllocHGlobal(Marshal.SizeOf<WINTRUST_FILE_INFO>());
             try
             {
                 WINTRUST_FILE_INFO fileInfo = new WINTRUST_FILE_INFO()
@@ -244,7 +244,7 @@ namespace EpicPenWebInstaller
                 };
                 // StructureToPtr also allocates the native path string. DestroyStructure releases
                 // it before FreeHGlobal releases the block.
-                Marshal.StructureToPtr<WINTRUST_FILE_INFO>(fileInfo, trustDataMemory, false);
+                Marshal.StructureToPtr<WINTRUST_FILE_INFO>(fileInfo, fileInfoMemory, false);
 
                 try
                 {
@@ -254,7 +254,7 @@ namespace EpicPenWebInstaller
                         dwUIChoice = WTD_UI_NONE,
                         fdwRevocationChecks = WTD_REVOKE_NONE,
                         dwUnionChoice = WTD_CHOICE_FILE,
-                        pFile = trustDataMemory,
+                        pFile = fileInfoMemory,
                         dwStateAction = WTD_STATEACTION_IGNORE,
                     };
                     // IntPtr(-1) is INVALID_HANDLE_VALUE, meaning no interactive window. Any
@@ -268,12 +268,12 @@ namespace EpicPenWebInstaller
                 }
                 finally
                 {
-                    Marshal.DestroyStructure<WINTRUST_FILE_INFO>(trustDataMemory);
+                    Marshal.DestroyStructure<WINTRUST_FILE_INFO>(fileInfoMemory);
                 }
             }
             finally
             {
-                Marshal.FreeHGlobal(trustDataMemory);
+                Marshal.FreeHGlobal(fileInfoMemory);
             }
 
             // if we get here then the signed file has a valid trust chain and
@@ -351,9 +351,9 @@ namespace EpicPenWebInstaller
                 {
                     Directory.CreateDirectory(folderPath);
                 }
-                var uuidFilePath = "webinstaller.uuid.bin";
+                var uuidFileName = "webinstaller.uuid.bin";
                 // File.Create overwrites any earlier file on each run.
-                using (var file = File.Create(Path.Combine(folderPath, uuidFilePath)))
+                using (var file = File.Create(Path.Combine(folderPath, uuidFileName)))
                 {
                     // Only the 16 Guid bytes are saved, without the magic and flags of the
                     // embedded layout.
