@@ -33,16 +33,16 @@ public partial class MainWindow : Window
         try
         {
             // A failure saving the UUID also skips the download.
-            await EpicPenWebInstaller.Utils.TrySaveUUID();
-            await EpicPenWebInstaller.Utils.DownloadAndRunLatestInstaller(status =>
+            await Utils.TrySaveUUID();
+            await Utils.DownloadAndRunLatestInstaller(status =>
             {
-                if (status == EpicPenWebInstaller.Utils.InstallerDownloadStatus.Requested)
+                if (status == Utils.InstallerDownloadStatus.Requested)
                 {
                     statusTextBlock.Text = "Getting things ready...";
-                } else if (status == EpicPenWebInstaller.Utils.InstallerDownloadStatus.Downloading)
+                } else if (status == Utils.InstallerDownloadStatus.Downloading)
                 {
                     statusTextBlock.Text = "Getting things ready...";
-                } else if (status == EpicPenWebInstaller.Utils.InstallerDownloadStatus.Completed)
+                } else if (status == Utils.InstallerDownloadStatus.Completed)
                 {
                     // Closing comes only after the installer process has started.
                     this.Close();
@@ -61,7 +61,7 @@ public partial class MainWindow : Window
 
     private void downloadOfflineInstallerButton_Click(object sender, RoutedEventArgs e)
     {
-        EpicPenWebInstaller.Utils.DownloadStandaloneInstallerManually();
+        Utils.DownloadStandaloneInstallerManually();
         this.Close();
     }
 }

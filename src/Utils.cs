@@ -100,7 +100,7 @@ namespace EpicPenWebInstaller
         {
             Assembly asm = Assembly.GetExecutingAssembly();
             string buildInfoPath = "EpicPenWebInstaller.buildInfo.generated.json";
-            var uuid = Utils.ReadUUID();
+            var uuid = ReadUUID();
 
             using (var jsonEmbeddedResource = asm.GetManifestResourceStream(buildInfoPath))
             using (var jsonStreamReader = new StreamReader(jsonEmbeddedResource))
@@ -416,7 +416,7 @@ namespace EpicPenWebInstaller
                         }), bufferSize: 1024 * 1024 * 8);
                         if (verifyFileHash) {
                             // Uppercase hex with no separators, so bytes 0A FF give "0AFF".
-                            string downloadHash = System.BitConverter.ToString(hash, 0, hash.Length).Replace("-", String.Empty).ToUpperInvariant();
+                            string downloadHash = BitConverter.ToString(hash).Replace("-", String.Empty).ToUpperInvariant();
                             if (!(responseSHA512==downloadHash)) {
                                 throw new Exception("File hashes did not match");
                             }
@@ -459,7 +459,7 @@ namespace EpicPenWebInstaller
         public static void DownloadStandaloneInstallerManually()
         {
             // Same architecture-specific address as the automatic download.
-            OpenURL(Utils.GetInstallerAssemblyDownloadURL());
+            OpenURL(GetInstallerAssemblyDownloadURL());
         }
 
 
