@@ -332,7 +332,7 @@ namespace EpicPenWebInstaller
             {
                 var readUUIDMagic = new Guid(reader.ReadBytes(16));
                 isSet = (reader.ReadUInt64() & 1) != 0;
-                var unused = reader.ReadUInt64();
+                reader.ReadUInt64();
                 uuid = new Guid(reader.ReadBytes(16));
             }
             // When the flag is clear the stored bytes are ignored.
